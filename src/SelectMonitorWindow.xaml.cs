@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Interop;
 
@@ -33,6 +34,21 @@ namespace FirmwareUpdateTool
         public SelectMonitorWindow()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Runs the view model's close command: it clears the marker on the selected monitor and
+        /// unregisters the device notification.
+        /// </summary>
+        protected override void OnClosed(EventArgs e)
+        {
+            base.OnClosed(e);
+
+            VM.SelectMonitorWindowClosedCommand.Execute(new SelectMonitorWindowCloseCommand.CommandParameter
+            {
+                Monitor = SelectedMonitor,
+                NotificationHandle = VM.NotificationHandle
+            });
         }
 
         private void OKButton_Click(object sender, RoutedEventArgs e)
