@@ -196,7 +196,7 @@ namespace FirmwareUpdateTool
                     case ProcessControlInfo.ControlMethod.Kill:
                         try
                         {
-                            var target = Process.GetProcessById(victim.ProcessId);
+                            using var target = Process.GetProcessById(victim.ProcessId);
                             KillProcess(target);
                         }
                         catch (Exception)
@@ -230,7 +230,7 @@ namespace FirmwareUpdateTool
                         QuitBagelProcesses(victim.ControlInfo.BagelPipeName, victim.ControlInfo.DataSubFolder);
                         try
                         {
-                            var target = Process.GetProcessById(victim.ProcessId);
+                            using var target = Process.GetProcessById(victim.ProcessId);
 
                             // if not exited, then enforce close
                             var exited = target.WaitForExit(5 * 1000);
@@ -412,7 +412,7 @@ namespace FirmwareUpdateTool
         {
             try
             {
-                Process.Start(path);
+                Process.Start(path)?.Dispose();
             }
             catch (Exception)
             {
