@@ -70,11 +70,11 @@ namespace FirmwareUpdateTool
             public int Id { get; private set; }
             public string ExecutablePath { get; private set; }
 
-            public WMIProcess(string name, int processId, string exectablePath)
+            public WMIProcess(string name, int processId, string executablePath)
             {
                 Name = name;
                 Id = processId;
-                ExecutablePath = exectablePath;
+                ExecutablePath = executablePath;
             }
         }
 
@@ -88,14 +88,14 @@ namespace FirmwareUpdateTool
             public ProcessControlInfo ControlInfo { get; private set; }
             public string ExecutablePath { get; private set; }
 
-            public VictimProcess(int processId, ProcessControlInfo controlInfo, string exectablePath)
+            public VictimProcess(int processId, ProcessControlInfo controlInfo, string executablePath)
             {
                 ProcessId = processId;
 
                 // Service entries keep ExecutablePath null. They are restarted through the service
                 // controller, not by launching a file.
                 if (controlInfo.Method != ProcessControlInfo.ControlMethod.Service)
-                    ExecutablePath = exectablePath;
+                    ExecutablePath = executablePath;
 
                 ControlInfo = controlInfo;
             }
@@ -175,9 +175,9 @@ namespace FirmwareUpdateTool
             // Retrive only the matched one from processList and copy them to victims
             //
             victims = (from wmiProcess in wmiProcesses
-                       join killProcess in processList on wmiProcess.Name equals killProcess.ProcessName
-                       orderby killProcess.StopPriority
-                       select new VictimProcess(wmiProcess.Id, killProcess, wmiProcess.ExecutablePath)).ToList();
+                       join controlInfo in processList on wmiProcess.Name equals controlInfo.ProcessName
+                       orderby controlInfo.StopPriority
+                       select new VictimProcess(wmiProcess.Id, controlInfo, wmiProcess.ExecutablePath)).ToList();
         }
 
 
