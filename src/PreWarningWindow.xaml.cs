@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
@@ -25,7 +24,7 @@ namespace FirmwareUpdateTool
 
 		private void CancelButton_Click(object sender, RoutedEventArgs e)
 		{
-			this.DialogResult = new Boolean?(false);
+			this.DialogResult = false;
 		}
 	}
 }

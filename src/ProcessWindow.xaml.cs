@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Interop;
-using System.Collections.Generic;
 
 namespace FirmwareUpdateTool
 {
@@ -20,10 +19,9 @@ namespace FirmwareUpdateTool
             //
             // Build terminated process list from itemsource
             //
-            IEnumerable<string> terminateTarget = ProcessController.GetDisplayNames();
             // The query runs when the list box enumerates it, so ProcessController.Initialize must
             // have run first.
-            this.ProcessListBox.ItemsSource = terminateTarget;
+            this.ProcessListBox.ItemsSource = ProcessController.GetDisplayNames();
         }
 
         private void OKButton_Click(object sender, RoutedEventArgs e)

@@ -108,8 +108,7 @@ namespace FirmwareUpdateTool
                 // Monitors whose serial and product cannot be read are left out of the list.
                 if (EmError.EmSUCCEEDED(Libfwupdate.FWMonitorGetSerialProduct(emHandle, serialNumber, productName)))
                 {
-                    Monitor m = new Monitor(serialNumber.ToString(), productName.ToString(), emHandle);
-                    monitors.Add(m);
+                    monitors.Add(new Monitor(serialNumber.ToString(), productName.ToString(), emHandle));
                 }
             }
 

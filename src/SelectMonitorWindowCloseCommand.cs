@@ -36,14 +36,12 @@ public class SelectMonitorWindowCloseCommand : ICommand
 
 	public void Execute(object parameter)
 	{
-        var p = parameter as SelectMonitorWindowCloseCommand.CommandParameter;
+		var p = parameter as CommandParameter;
+		if (p.Monitor != null)
 		{
-			if (p.Monitor != null)
-			{
-				// The marker is turned off even on the chosen monitor, so no monitor stays marked
-				// after the window closes.
-				Libfwupdate.FWMonitorSetOSDStatus(p.Monitor.Handle, (int)FW_OSD_STATUS.FW_OSD_NONDISPLAY);
-			}
+			// The marker is turned off even on the chosen monitor, so no monitor stays marked
+			// after the window closes.
+			Libfwupdate.FWMonitorSetOSDStatus(p.Monitor.Handle, (int)FW_OSD_STATUS.FW_OSD_NONDISPLAY);
 		}
 
 		UnregisterDeviceNotification(p.NotificationHandle);

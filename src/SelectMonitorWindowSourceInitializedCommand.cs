@@ -120,8 +120,7 @@ namespace FirmwareUpdateTool
             IntPtr param = Marshal.AllocHGlobal(devBroadcastDeviceInterface.dbcc_size);
             Marshal.StructureToPtr(devBroadcastDeviceInterface, param, true);
 
-            IntPtr notificationHandle;
-            notificationHandle = RegisterDeviceNotification(handle.Handle, param, DEVICE_NOTIFY_WINDOW_HANDLE);
+            IntPtr notificationHandle = RegisterDeviceNotification(handle.Handle, param, DEVICE_NOTIFY_WINDOW_HANDLE);
             // The filter is read only during the call, so the buffer can be freed right after
             // registration.
             Marshal.FreeHGlobal(param);
